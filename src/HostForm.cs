@@ -26,7 +26,8 @@ sealed class HostForm:Form{
   // Closing is deferred: the first close request is cancelled, the in-flight operation is awaited
   // and the service stopped, then Close runs again with closed set so it passes through; repeated
   // requests while closing are ignored.
-  FormClosing+=async(_,e)=>{if(closed)return;e.Cancel=true;if(closing)return;closing=true;lifetime.Cancel();poll.Stop();Enabled=false;if(activeOperation!=null)await activeOperation.Task;try{await service.Stop();}catch{}closed=true;Close();};
+  // The form is enabled again before that Close, since Mono's Windows Forms ignores it on a disabled form.
+  FormClosing+=async(_,e)=>{if(closed)return;e.Cancel=true;if(closing)return;closing=true;lifetime.Cancel();poll.Stop();Enabled=false;if(activeOperation!=null)await activeOperation.Task;try{await service.Stop();}catch{}closed=true;Enabled=true;Close();};
   FormClosed+=(_,_)=>{lifetime.Dispose();poll.Dispose();qr.Image?.Dispose();};
   void Help(string text)=>layout.Controls.Add(new Label{Text=text,AutoSize=true,MaximumSize=new Size(730,0),Margin=new Padding(3,8,3,3)});
  }
@@ -47,7 +48,7 @@ sealed class HostForm:Form{
  /// device at position 2 in the list selects item 3. A saved device that is no longer present falls
  /// back to 0 and tells the user routing was turned off.
  /// </summary>
- async Task LoadDevices(){var selected=devices.SelectedItem?.ToString()??selectedDevice;var devicesList=await service.Devices();devices.Items.Clear();devices.Items.Add(Localizer.Translate("不启用语音路由"));devices.Items.AddRange(devicesList);var index=Array.IndexOf(devicesList,selected);devices.SelectedIndex=index>=0?index+1:0;if(!string.IsNullOrEmpty(selected)&&index<0)status.Text=Localizer.Translate("原语音设备不可用，已关闭路由；请选择可用设备并保存");}
+ async Task LoadDevices(){var selected=devices.SelectedIndex==0?"":devices.SelectedItem?.ToString()??selectedDevice;var devicesList=await service.Devices();devices.Items.Clear();devices.Items.Add(Localizer.Translate("不启用语音路由"));devices.Items.AddRange(devicesList);var index=Array.IndexOf(devicesList,selected);devices.SelectedIndex=index>=0?index+1:0;if(!string.IsNullOrEmpty(selected)&&index<0)status.Text=Localizer.Translate("原语音设备不可用，已关闭路由；请选择可用设备并保存");}
  /// <summary>
  /// The device name is read from the combo box before the service starts, so index 0 starts it with
  /// an empty device (routing off). The hotkey box is refilled from the service config, overwriting
