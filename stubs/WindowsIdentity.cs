@@ -3,7 +3,7 @@
 // for the SID, so the single-instance mutex stays per user.
 sealed class WindowsIdentity {
     public static WindowsIdentity GetCurrent() => new();
-    public UserId? User { get; } = new(Environment.UserName);
+    public UserId? User { get; } = new(System.Environment.UserName);
 
     public sealed record UserId(string Value);
 }

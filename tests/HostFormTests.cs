@@ -55,7 +55,7 @@ public class HostFormTests
     [Fact]
     public void SavesTheHotkeyAndDeviceAndSelectsTheDeviceAgainOnTheNextStart()
     {
-        Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers;CABLE Input");
+        System.Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers;CABLE Input");
         File.Delete(Ui.Data("host-settings.json"));
         var form = Ui.Open();
         var devices = Ui.Field<ComboBox>(form, "devices");
@@ -77,18 +77,18 @@ public class HostFormTests
     [Fact]
     public void RefreshingDevicesKeepsNoRoutingAndWarnsOnlyForADeviceThatIsGone()
     {
-        Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers");
+        System.Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers");
         File.Delete(Ui.Data("host-settings.json"));
         var form = Ui.Open();
         var devices = Ui.Field<ComboBox>(form, "devices");
         var warning = Localizer.Translate("原语音设备不可用，已关闭路由；请选择可用设备并保存");
-        Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers;Headphones");
+        System.Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers;Headphones");
         Ui.Click(form, "刷新音频设备");
         Assert.Equal(3, devices.Items.Count);
         Assert.Equal(0, devices.SelectedIndex);
         Assert.NotEqual(warning, Ui.Status(form));
         devices.SelectedIndex = 2;
-        Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers");
+        System.Environment.SetEnvironmentVariable("NATIVE_INPUT_AUDIO_DEVICES", "Speakers");
         Ui.Click(form, "刷新音频设备");
         Assert.Equal(0, devices.SelectedIndex);
         Assert.Equal(warning, Ui.Status(form));
