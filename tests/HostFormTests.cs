@@ -4,7 +4,7 @@ using System.Text.Json;
 
 public class HostFormTests
 {
-    static string[] Items(ListControl list) => ((IEnumerable<object>)(list is ComboBox box ? box.Items.Cast<object>() : ((ListBox)list).Items.Cast<object>())).Select(item => item.ToString()!).ToArray();
+    static string[] Items(System.Collections.IEnumerable items) => items.Cast<object>().Select(item => item.ToString()!).ToArray();
 
     [Fact]
     public void StartsTheServiceOnTheNextPortWhenTheFirstIsTakenAndShowsThePairingLink()
@@ -59,7 +59,7 @@ public class HostFormTests
         File.Delete(Ui.Data("host-settings.json"));
         var form = Ui.Open();
         var devices = Ui.Field<ComboBox>(form, "devices");
-        Assert.Equal([Localizer.Translate("不启用语音路由"), "0: Speakers", "1: CABLE Input"], Items(devices));
+        Assert.Equal([Localizer.Translate("不启用语音路由"), "0: Speakers", "1: CABLE Input"], Items(devices.Items));
         Ui.Field<TextBox>(form, "hotkey").Text = "alt+v";
         devices.SelectedIndex = 2;
         Ui.Click(form, "保存并重启服务");
@@ -118,10 +118,10 @@ public class HostFormTests
         File.WriteAllText(Ui.Data("pairing.json"), """{"devices":[{"id":"a1","name":"Pixel 8"},{"id":"b2","name":"iPhone 15"}]}""");
         var paired = Ui.Field<ListBox>(form, "paired");
         Ui.Click(form, "刷新设备列表");
-        Assert.Equal(["Pixel 8", "iPhone 15"], Items(paired));
+        Assert.Equal(["Pixel 8", "iPhone 15"], Items(paired.Items));
         paired.SelectedIndex = 0;
         Ui.Click(form, "撤销选中设备");
-        Assert.Equal(["iPhone 15"], Items(paired));
+        Assert.Equal(["iPhone 15"], Items(paired.Items));
         Assert.DoesNotContain("a1", File.ReadAllText(Ui.Data("pairing.json")));
         Ui.Close(form);
     }
