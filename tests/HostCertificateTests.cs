@@ -2,12 +2,10 @@ using System.Security.Cryptography;
 
 public class HostCertificateTests
 {
-    static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-
     [Fact]
     public void KeepsTheCertificateAndReportsTheHashOfItsDer()
     {
-        var folder = NewFolder();
+        var folder = Ui.NewFolder();
         var fingerprint = HostCertificate.Load(folder, ["192.168.1.20"]);
         Assert.Equal(fingerprint, HostCertificate.Load(folder, ["10.0.0.5"]));
         var pem = File.ReadAllText(Path.Combine(folder, "cert.pem"));
@@ -18,7 +16,7 @@ public class HostCertificateTests
     [Fact]
     public void AMissingKeyMakesANewPair()
     {
-        var folder = NewFolder();
+        var folder = Ui.NewFolder();
         var fingerprint = HostCertificate.Load(folder, ["192.168.1.20"]);
         File.Delete(Path.Combine(folder, "key.pem"));
         Assert.NotEqual(fingerprint, HostCertificate.Load(folder, ["192.168.1.20"]));

@@ -1,10 +1,8 @@
 public class InstallBundleTests
 {
-    static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-
     static string CompleteBundle()
     {
-        var bundle = NewFolder();
+        var bundle = Ui.NewFolder();
         foreach (var entry in InstallBundle.Entries)
             if (Path.HasExtension(entry)) File.WriteAllText(Path.Combine(bundle, entry), "new " + entry);
             else File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(bundle, entry)).FullName, "readme.txt"), entry);
@@ -16,7 +14,7 @@ public class InstallBundleTests
     public void InstallsEveryEntryOverwritingFilesAndKeepingWhatTheBundleLacks()
     {
         var bundle = CompleteBundle();
-        var target = Path.Combine(NewFolder(), "App");
+        var target = Path.Combine(Ui.NewFolder(), "App");
         Directory.CreateDirectory(target);
         File.WriteAllText(Path.Combine(target, "RemoteHost.exe"), "old");
         File.WriteAllText(Path.Combine(target, "notes.txt"), "mine");
@@ -36,7 +34,7 @@ public class InstallBundleTests
         Assert.False(Directory.Exists(inside));
 
         File.Delete(Path.Combine(bundle, "README.md"));
-        var target = Path.Combine(NewFolder(), "App");
+        var target = Path.Combine(Ui.NewFolder(), "App");
         Assert.Equal("安装文件不完整，请重新解压整个 ZIP。", Assert.Throws<IOException>(() => InstallBundle.Copy(bundle, target)).Message);
         Assert.False(Directory.Exists(target));
 

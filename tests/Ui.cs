@@ -7,6 +7,8 @@ static class Ui
 {
     public static string Data(string name) => Path.Combine(Program.DataDirectory, name);
 
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
     public static void Until(Func<bool> condition, int seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
