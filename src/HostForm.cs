@@ -33,9 +33,10 @@ sealed class HostForm:Form{
  }
  /// <summary>
  /// The untranslated source text is kept in Tag on first visit, so switching language again
- /// translates from the original rather than from an already translated string.
+ /// translates from the original rather than from an already translated string. The status label
+ /// keeps no Tag: the code replaces its text, so it is translated from the text it shows.
  /// </summary>
- void TranslateControls(Control control){if(control is Label||control is Button||control is HostForm){var text=control.Tag as string??control.Text;control.Tag=text;control.Text=Localizer.Translate(text);}foreach(Control child in control.Controls)TranslateControls(child);}
+ void TranslateControls(Control control){if(control is Label||control is Button||control is HostForm){var text=control.Tag as string??control.Text;if(control!=status)control.Tag=text;control.Text=Localizer.Translate(text);}foreach(Control child in control.Controls)TranslateControls(child);}
  Button Button(string text,Func<Task> action){var button=new Button{Text=Localizer.Translate(text),Tag=text,AutoSize=true,Height=34};button.Click+=async(_,_)=>await Perform(action);return button;}
  /// <summary>
  /// Only one UI operation runs at a time; clicks while busy or closing are dropped. The completion

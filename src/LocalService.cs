@@ -80,7 +80,8 @@ internal sealed class LocalService {
         }
         startNode();
         for (int i = 0; i < 40; i++) {
-            cancellation.ThrowIfCancellationRequested();
+            // A cancelled start stops the child it made, as the timeout below does, so the port is freed.
+            if (cancellation.IsCancellationRequested) { await Stop(); cancellation.ThrowIfCancellationRequested(); }
             if (!Running) {
                 // Exit code 75 is treated as the port-in-use signal; each retry moves one port up,
                 // so with Port < 5197 the ports tried run from 5177 through 5197, 21 in all,
@@ -108,7 +109,7 @@ internal sealed class LocalService {
                 // timeout failures only mean "not yet" and the loop polls again.
                 if (config.GetProperty("trackpadReady").GetBoolean()) return;
             } catch (HttpRequestException) {} catch (TaskCanceledException) {}
-            await Task.Delay(250, cancellation);
+            try { await Task.Delay(250, cancellation); } catch (OperationCanceledException) { await Stop(); throw; }
         }
         await Stop();
         throw new IOException("服务未能就绪，请确认端口没有被占用。");
