@@ -95,7 +95,7 @@ static class Installer
                 var link = Path.Combine(root, name + ".lnk");
                 if (!File.Exists(link)) continue;
                 dynamic shortcut = shell.CreateShortcut(link);
-                if (string.Equals((string)shortcut.TargetPath, exe, StringComparison.OrdinalIgnoreCase)) File.Delete(link);
+                if (string.Equals(shortcut.TargetPath, exe, StringComparison.OrdinalIgnoreCase)) File.Delete(link);
             }
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
         // The data directory is removed instead of the install directory when data deletion is
